@@ -286,7 +286,7 @@ namespace VmwareBackup
             try
             {
                 StringBuilder sb1 = new StringBuilder(255);
-                GetPrivateProfileString("vmbackup", "cancel_bkp", "", sb1, 255, inipath);
+                GetPrivateProfileString("vmbackup", "cancel_bkp" + vmname, "", sb1, 255, inipath);
                 string special = sb1.ToString();
                 if (special == "true")
                 {
