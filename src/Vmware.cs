@@ -447,7 +447,7 @@ namespace VmwareBackup
                 string codeBase = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                
-                string rargs = "-clone " + Backuppath + " -host " + ipaddress + " -user " + username + " -password " + password + " " + vmdkpath;
+                string rargs = "-clone \"" + Backuppath + "\" -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"" + password + "\" \"" + vmdkpath + "\"";
 
                 ProcessStartInfo startInfo = new ProcessStartInfo(codeBase + "\\vmdisk.exe", rargs);
 
