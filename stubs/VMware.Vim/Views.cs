@@ -6,7 +6,7 @@ namespace VMware.Vim
 {
     public class ManagedObjectReference
     {
-        public String Value { get; set; }
+        public String Value { get; internal set; }
     }
 
     public class ViewBase

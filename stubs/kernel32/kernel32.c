@@ -75,11 +75,12 @@ static void find(const char *text, const char *section, const char *key, struct 
         const char *next = eol ? eol + 1 : line + strlen(line);
         size_t n, name_length;
         const char *t = trim(line, next - line, &n);
-        const char *mark;
+        const char *mark, *name;
         if (n > 0 && t[0] == '[')
         {
             mark = memchr(t, ']', n);
-            inside = mark && same_name(trim(t + 1, mark - t - 1, &name_length), name_length, section);
+            name = mark ? trim(t + 1, mark - t - 1, &name_length) : t;
+            inside = mark && same_name(name, name_length, section);
             if (inside && p->section_end < 0)
                 p->section_end = next - text;
             else
@@ -89,7 +90,8 @@ static void find(const char *text, const char *section, const char *key, struct 
         {
             p->section_end = next - text;
             mark = memchr(t, '=', n);
-            if (mark && p->key_start < 0 && same_name(trim(t, mark - t, &name_length), name_length, key))
+            name = mark ? trim(t, mark - t, &name_length) : t;
+            if (mark && p->key_start < 0 && same_name(name, name_length, key))
             {
                 p->key_start = line - text;
                 p->key_end = next - text;
