@@ -1445,7 +1445,7 @@ namespace VmwareBackup
                                         if (vmcentername != null)
                                         {
                                             string vmoption = "";
-                                            vmoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname" + val1 + "\"";
+                                            vmoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + val1 + "\"";
                                             rargs = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"" + password + "\""+ vmoption + " -backup \"" + backuppath + "\" \"" + vmdkpath + "\"";
                                             writetrace("command line arguments " + vmoption);
                                         }
@@ -1723,7 +1723,7 @@ namespace VmwareBackup
                                             if (vmcentername != null)
                                             {
                                                 extraoption = "";
-                                                extraoption = " -vm \"" + vmxpath + "??dcPath=" + vmcentername + "&dsname" + val1 + "\"";
+                                                extraoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + val1 + "\"";
 
 
 

@@ -92,6 +92,24 @@ namespace VmwareBackup.Tests
         }
 
         [Fact]
+        public void Vm_backup_through_a_60_vcenter_names_the_vm_by_its_datacenter_and_datastore()
+        {
+            String backups = Temp("backups"), set = backups + "DC1/esx-a web1/";
+            String disk = Path.Combine(Folder, "vcenter1/ds-a/web1/web1.vmdk");
+            XDocument inventory = Inventory("vcenter1");
+            inventory.Root.SetAttributeValue("version", "6.0.0");
+            inventory.Save(Path.Combine(Folder, "vcenter1/inventory.xml"));
+
+            vmware.Vm_backup("vcenter1", "administrator@vsphere.local", "vc-pass", "443", "web1", "[ds-a] web1/web1.vmx", null, backups, "", ref error, "DC1", "esx-a");
+            Assert.Equal(File.ReadAllBytes(disk), File.ReadAllBytes(set + "web1.vmdk"));
+
+            GuestWrites(disk, 100);
+            vmware.Vm_backup("vcenter1", "administrator@vsphere.local", "vc-pass", "443", "web1", "[ds-a] web1/web1.vmx", null, backups, "", ref error, "DC1", "esx-a");
+            Assert.Equal(File.ReadAllBytes(disk), File.ReadAllBytes(set + "web1.vmdk"));
+            Assert.Contains("Backupcount=2\n", File.ReadAllText(set + "backup.ini"));
+        }
+
+        [Fact]
         public void Restorevm_brings_the_backed_up_disk_back()
         {
             String backups = Temp("backups");
