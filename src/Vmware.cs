@@ -455,7 +455,7 @@ namespace VmwareBackup
                 startInfo.ErrorDialog = false;
                 startInfo.CreateNoWindow = true;
                 startInfo.Verb = "runas";
-                startInfo.RedirectStandardOutput = true;
+                startInfo.RedirectStandardOutput = false;
 
                 Process process = Process.Start(startInfo);
 
