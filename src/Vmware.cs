@@ -2110,9 +2110,9 @@ namespace VmwareBackup
                     vimClient1.Login(username, password);
 
                     this.GetVirtualMachines(vimClient1, ref virtualmachine);
-                    vimClient1 = null;
                     if (vimClient1 != null)
                         vimClient1.Disconnect();
+                    vimClient1 = null;
 
                 }
                 finally
@@ -2156,9 +2156,9 @@ namespace VmwareBackup
                 try
                 {
                     vimClient1.Login(username, password);
-                    vimClient1 = null;
                     if (vimClient1 != null)
                         vimClient1.Disconnect();
+                    vimClient1 = null;
 
                     success = "Success";
                 }
@@ -2207,9 +2207,9 @@ namespace VmwareBackup
                     vimClient1.Login(username, password);
 
                     this.GetDatastores(vimClient1,ref virtualmachine,ref error);
-                    vimClient1 = null;
                     if (vimClient1 != null)
                         vimClient1.Disconnect();
+                    vimClient1 = null;
 
                 }
                 catch (Exception e)
