@@ -1082,6 +1082,7 @@ namespace VmwareBackup
                 {
                     writetrace("errorline1 in get_thumbprint ::" + e.ToString());
                 }
+                runspace.Close();
             }
             catch (Exception ed)
             {

@@ -49,6 +49,10 @@ namespace System.Management.Automation.Runspaces
         {
         }
 
+        public void Close()
+        {
+        }
+
         public Pipeline CreatePipeline()
         {
             return new Pipeline();
