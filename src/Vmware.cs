@@ -1148,7 +1148,7 @@ namespace VmwareBackup
 
                   if (version1.Substring(0, 3) == "6.5")
                   {
-                      dummy = dummy+"\\bin 6.5\\vixDiskLib.dll";
+                      dummy = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\bin 6.5\\vixDiskLib.dll";
                   }
 
 
@@ -1164,7 +1164,8 @@ namespace VmwareBackup
                           {
                               if (productversion.Substring(0, 5) != "6.5.0")
                               {
-                                  writetrace("VDDK Mismatch : VDDK version=" + productversion + " VM Version " + version1);
+                                  error = "VDDK Mismatch : VDDK version=" + productversion + " VM Version " + version1;
+                                  writetrace(error);
                                   return;
                               }
                           }
@@ -1172,7 +1173,8 @@ namespace VmwareBackup
                           {
                               if (productversion.Substring(0, 5) != "5.5.1")
                               {
-                                  writetrace("VDDK Mismatch : VDDK version=" + productversion + " VM Version " + version1);
+                                  error = "VDDK Mismatch : VDDK version=" + productversion + " VM Version " + version1;
+                                  writetrace(error);
                                   return;
                               }
                           }
