@@ -1463,7 +1463,7 @@ namespace VmwareBackup
                                     else
                                     {
                                         string codeBase1 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                                        codeBase1 += "\\bin\\config";
+                                        codeBase1 += "\\bin 6.5\\config";
                                         rargs = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"" + password + "\" -initex \"" + codeBase1 + "\"" + extraoption + " -backup \"" + backuppath + "\" \"" + vmdkpath + "\"";
 
                                         cmdstring = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"*******\" -initex \"" + codeBase1 + "\"" + extraoption + " -backup \"" + backuppath + "\" \"" + vmdkpath + "\"";
