@@ -53,15 +53,15 @@ namespace VmwareBackup
 
                     String vmName1 = virtualMachine.Name;
 
-                    VirtualMachineConfigInfo instanceUuid = virtualMachine.Config;
+                    VirtualMachineConfigInfo vmConfig = virtualMachine.Config;
 
                     String path = "";
                     try
                     {
-                         VirtualMachineFileInfo vmPath = instanceUuid.Files;
+                         VirtualMachineFileInfo vmPath = vmConfig.Files;
                          path = vmPath.VmPathName;
 
-                         VirtualHardware hardware = instanceUuid.Hardware;
+                         VirtualHardware hardware = vmConfig.Hardware;
                          VirtualDevice[] devices = hardware.Device;
 
                          String deviceinfo = "";
@@ -81,9 +81,9 @@ namespace VmwareBackup
                                      String filename = ((VirtualDeviceFileBackingInfo)backing1).FileName;
                                      if (filename.ToLower().EndsWith(".vmdk"))
                                      {
-                                         String deciceinfo = devices[i].DeviceInfo.Summary;
+                                         String summary = devices[i].DeviceInfo.Summary;
 
-                                         vmdkdevicesize = vmdkdevicesize + "#" + deciceinfo;
+                                         vmdkdevicesize = vmdkdevicesize + "#" + summary;
 
                                          VirtualDiskFlatVer2BackingInfo disk = (VirtualDiskFlatVer2BackingInfo)backing1;
                                          
@@ -176,14 +176,14 @@ namespace VmwareBackup
 
                         String vmName1 = virtualMachine.Name;
 
-                        VirtualMachineConfigInfo instanceUuid = virtualMachine.Config;
+                        VirtualMachineConfigInfo vmConfig = virtualMachine.Config;
 
-                        VirtualMachineFileInfo vmPath = instanceUuid.Files;
+                        VirtualMachineFileInfo vmPath = vmConfig.Files;
                         String path = vmPath.VmPathName;
 
                         String hostname = hostSystem.Name;
 
-                        VirtualHardware hardware = instanceUuid.Hardware;
+                        VirtualHardware hardware = vmConfig.Hardware;
                         VirtualDevice[] devices = hardware.Device;
 
                         String deviceinfo = "";
@@ -200,9 +200,9 @@ namespace VmwareBackup
                                     String filename = ((VirtualDeviceFileBackingInfo)backing1).FileName;
                                     if (filename.ToLower().EndsWith(".vmdk"))
                                     {
-                                        String deciceinfo = devices[i].DeviceInfo.Summary;
+                                        String summary = devices[i].DeviceInfo.Summary;
 
-                                        deviceinfo = deviceinfo + "#" + deciceinfo;
+                                        deviceinfo = deviceinfo + "#" + summary;
 
                                         VirtualDiskFlatVer2BackingInfo disk = (VirtualDiskFlatVer2BackingInfo)backing1;
 
@@ -287,8 +287,8 @@ namespace VmwareBackup
             {
                 StringBuilder sb1 = new StringBuilder(255);
                 GetPrivateProfileString("vmbackup", "cancel_bkp" + vmname, "", sb1, 255, inipath);
-                string special = sb1.ToString();
-                if (special == "true")
+                string cancelflag = sb1.ToString();
+                if (cancelflag == "true")
                 {
                     chk_cancel = true;
                 }
@@ -581,7 +581,7 @@ namespace VmwareBackup
         {
             try
             {
-                string datacentername = null;
+                string filtervmname = null;
                 VimClient vimClient1 = new VimClient();
                 Datacenter selectedDC = null;
                 vimClient1.ServiceTimeout = 10000000;
@@ -593,8 +593,8 @@ namespace VmwareBackup
                     NameValueCollection filter = new NameValueCollection();
                     ManagedObjectReference moref = new ManagedObjectReference();
 
-                    if (datacentername != null)
-                        filter.Add("name", datacentername);
+                    if (filtervmname != null)
+                        filter.Add("name", filtervmname);
                     else
                         filter = null; ;
 
@@ -611,8 +611,8 @@ namespace VmwareBackup
                         {
 
                             VirtualMachine virtualMachine = (VirtualMachine)baseEntity;
-                            VirtualMachineConfigInfo instanceUuid = virtualMachine.Config;
-                            VirtualMachineFileInfo vmPath = instanceUuid.Files;
+                            VirtualMachineConfigInfo vmConfig = virtualMachine.Config;
+                            VirtualMachineFileInfo vmPath = vmConfig.Files;
                             String path = vmPath.VmPathName;
                             if (path == vmxpath)
                             {
@@ -669,15 +669,15 @@ namespace VmwareBackup
         public bool checkforcancel(string filename,bool termcomp)
         {
             bool status = false;
-            String falgpath = get_iblocalpath();
+            String flagpath = get_iblocalpath();
 
             if (termcomp == false)
             {
-                falgpath = falgpath + "\\sch_term_vmware.txt";
+                flagpath = flagpath + "\\sch_term_vmware.txt";
 
                 try
                 {
-                    StreamReader objSSR = new StreamReader(falgpath, Encoding.ASCII);
+                    StreamReader objSSR = new StreamReader(flagpath, Encoding.ASCII);
                     if (objSSR != null)
                     {
                         String lv_Flag = objSSR.ReadLine();
@@ -708,10 +708,10 @@ namespace VmwareBackup
             else
             {
 
-                falgpath = falgpath + "\\sch_term_vmware_cmp.txt";
+                flagpath = flagpath + "\\sch_term_vmware_cmp.txt";
                 try
                 {
-                    StreamWriter objwriter = new StreamWriter(falgpath, false, Encoding.ASCII);
+                    StreamWriter objwriter = new StreamWriter(flagpath, false, Encoding.ASCII);
 
 
                     if (objwriter != null)
@@ -822,7 +822,7 @@ namespace VmwareBackup
                 
                 writeconfig();
                 Datacenter selectedDC = null;
-                string vmname1 = null;
+                string filtervmname = null;
 
                 VimClient vimClient1 = new VimClient();
                 vimClient1.ServiceTimeout = 10000000;
@@ -835,8 +835,8 @@ namespace VmwareBackup
                     NameValueCollection filter = new NameValueCollection();
                     ManagedObjectReference moref = new ManagedObjectReference();
 
-                    if (vmname1 != null)
-                        filter.Add("name", vmname1);
+                    if (filtervmname != null)
+                        filter.Add("name", filtervmname);
                     else
                         filter = null; ;
 
@@ -903,7 +903,7 @@ namespace VmwareBackup
 
                 writeconfig();
                 Datacenter selectedDC = null;
-                string vmname1 = null;
+                string filtervmname = null;
 
                 VimClient vimClient1 = new VimClient();
                 vimClient1.ServiceTimeout = 10000000;
@@ -916,8 +916,8 @@ namespace VmwareBackup
                     NameValueCollection filter = new NameValueCollection();
                     ManagedObjectReference moref = new ManagedObjectReference();
 
-                    if (vmname1 != null)
-                        filter.Add("name", vmname1);
+                    if (filtervmname != null)
+                        filter.Add("name", filtervmname);
                     else
                         filter = null; ;
 
@@ -1113,7 +1113,7 @@ namespace VmwareBackup
                 string foldername1 = "";
 
                 Datacenter selectedDC = null;
-                string vmname1 = null;
+                string filtervmname = null;
 
                 VimClient vimClient1 = new VimClient();
                 vimClient1.ServiceTimeout = 10000000;
@@ -1122,8 +1122,8 @@ namespace VmwareBackup
 
                   String version1=vimClient1.ServiceContent.About.Version;
 
-                  string dummy = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                  dummy += "\\bin\\vixDiskLib.dll";
+                  string vixDiskLibPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                  vixDiskLibPath += "\\bin\\vixDiskLib.dll";
                   if (version1.Length > 3)
                   {
                       sTraceinfo = version1.Substring(0, 3);
@@ -1148,13 +1148,13 @@ namespace VmwareBackup
 
                   if (version1.Substring(0, 3) == "6.5")
                   {
-                      dummy = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\bin 6.5\\vixDiskLib.dll";
+                      vixDiskLibPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\bin 6.5\\vixDiskLib.dll";
                   }
 
 
-                  if (File.Exists(dummy))
+                  if (File.Exists(vixDiskLibPath))
                   {
-                      FileVersionInfo myFileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(dummy);
+                      FileVersionInfo myFileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(vixDiskLibPath);
                       String productversion = myFileVersionInfo.FileVersion.ToString();
                       if (productversion.Length >= 5)
                       {
@@ -1190,8 +1190,8 @@ namespace VmwareBackup
                 NameValueCollection filter = new NameValueCollection();
                 ManagedObjectReference moref = new ManagedObjectReference();
 
-                if (vmname1 != null)
-                    filter.Add("name", vmname1);
+                if (filtervmname != null)
+                    filter.Add("name", filtervmname);
                 else
                     filter = null; ;
 
@@ -1218,9 +1218,9 @@ namespace VmwareBackup
 
                         bool vcenter_find = false;
                         HostSystem hostSystem = (HostSystem)vimClient1.GetView(virtualMachine.Runtime.Host, null);
-                        VirtualMachineConfigInfo instanceUuid = virtualMachine.Config;
+                        VirtualMachineConfigInfo vmConfig = virtualMachine.Config;
 
-                        VirtualMachineFileInfo vmPath = instanceUuid.Files;
+                        VirtualMachineFileInfo vmPath = vmConfig.Files;
                         String path = vmPath.VmPathName;
                         if (vcenterip != null)
                             vcenter_find = true;
@@ -1261,15 +1261,15 @@ namespace VmwareBackup
                             ManagedObjectReference etityobj = baseEntity.MoRef;
                             string mref = etityobj.Value;
 
-                            string vmname3 = "ID_";
-                            vmname3 = vmname3 + DateTime.Now.Ticks;
+                            string snapshotname = "ID_";
+                            snapshotname = snapshotname + DateTime.Now.Ticks;
                             ManagedObjectReference task = null;
 
 
                             try
                             {
 
-                                task = virtualMachine.CreateSnapshot(vmname3, vmname3, false, false);
+                                task = virtualMachine.CreateSnapshot(snapshotname, snapshotname, false, false);
                             }
                             catch (Exception e1)
                             {
@@ -1284,17 +1284,17 @@ namespace VmwareBackup
                             }
                             VirtualMachineSnapshot vms = (VirtualMachineSnapshot)vimClient1.GetView(task, null);
 
-                            VirtualMachineConfigInfo Temp = vms.Config;
+                            VirtualMachineConfigInfo snapshotConfig = vms.Config;
 
-                            VirtualHardware Tempware = Temp.Hardware;
-                            VirtualDevice[] Tempdevice = Tempware.Device;
+                            VirtualHardware snapshotHardware = snapshotConfig.Hardware;
+                            VirtualDevice[] snapshotDevices = snapshotHardware.Device;
 
-                            for (int i = 0; (Tempdevice != null) && i < Tempdevice.Length; i++)
+                            for (int i = 0; (snapshotDevices != null) && i < snapshotDevices.Length; i++)
                             {
                                 // a single device
                                 try
                                 {
-                                    VirtualDeviceBackingInfo backing1 = Tempdevice[i].Backing;
+                                    VirtualDeviceBackingInfo backing1 = snapshotDevices[i].Backing;
                                     String filename = ((VirtualDeviceFileBackingInfo)backing1).FileName;
                                     if (filename.ToLower().EndsWith(".vmdk"))
                                     {
@@ -1320,7 +1320,7 @@ namespace VmwareBackup
                                             }
                                         }
 
-                                        int key = Tempdevice[i].Key;
+                                        int key = snapshotDevices[i].Key;
 
 
 
@@ -1378,19 +1378,19 @@ namespace VmwareBackup
 
                                 foreach (DictionaryEntry de in vmdktable)
                                 {
-                                    String keyaa = de.Key.ToString();
+                                    String diskPath = de.Key.ToString();
 
-                                    String val = "";
+                                    String diskChangeId = "";
 
 
-                                    string val1 = "";
+                                    string datastoreName = "";
                                     try
                                     {
 
-                                        val1 = (string)vmdkdatastore[keyaa];
+                                        datastoreName = (string)vmdkdatastore[diskPath];
 
 
-                        writetrace("datastore name " + val1);
+                        writetrace("datastore name " + datastoreName);
 
                                     }
                                     catch (Exception)
@@ -1399,7 +1399,7 @@ namespace VmwareBackup
 
                                     try
                                     {
-                                        val = de.Value.ToString();
+                                        diskChangeId = de.Value.ToString();
                                     }
                                     catch (Exception)
                                     {
@@ -1407,9 +1407,9 @@ namespace VmwareBackup
 
 
 
-                                    vmdkpath = keyaa;
+                                    vmdkpath = diskPath;
 
-                                    String filename = keyaa;
+                                    String filename = diskPath;
                                     //Get the file name
 
                                     int lst = filename.LastIndexOf('/');
@@ -1448,7 +1448,7 @@ namespace VmwareBackup
                                         if (vmcentername != null)
                                         {
                                             string vmoption = "";
-                                            vmoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + val1 + "\"";
+                                            vmoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + datastoreName + "\"";
                                             rargs = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"" + password + "\""+ vmoption + " -backup \"" + backuppath + "\" \"" + vmdkpath + "\"";
                                             writetrace("command line arguments " + vmoption);
                                         }
@@ -1554,7 +1554,7 @@ namespace VmwareBackup
                                         break;
                                     }
 
-                                    String disk_file = keyaa;
+                                    String disk_file = diskPath;
                                     disk_file = disk_file.Replace('[', '#');
                                     disk_file = disk_file.Replace(']', '#');
 
@@ -1571,7 +1571,7 @@ namespace VmwareBackup
                                     }
                                     WritePrivateProfileString(vmname, "Backupcount", count1.ToString(), fname + "backup.ini");
 
-                                    WritePrivateProfileString(vmname, disk_file, val, fname + "backup.ini");
+                                    WritePrivateProfileString(vmname, disk_file, diskChangeId, fname + "backup.ini");
 
                                     WritePrivateProfileString(vmname, "Date", DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss"), fname + "backup.ini");
 
@@ -1586,14 +1586,14 @@ namespace VmwareBackup
 
                                     writetrace("Incremental operation operation started ");
 
-                                    String keyaa = de.Key.ToString();
+                                    String diskPath = de.Key.ToString();
 
-                                    string val1 = "";
+                                    string datastoreName = "";
                                     try
                                     {
-                                        val1 = (string)vmdkdatastore[keyaa];
+                                        datastoreName = (string)vmdkdatastore[diskPath];
 
-                                        writetrace("datastore name for incremental "+val1);
+                                        writetrace("datastore name for incremental "+datastoreName);
 
                                     }
                                     catch (Exception)
@@ -1606,9 +1606,9 @@ namespace VmwareBackup
 
                                     StringBuilder sb = new StringBuilder(255);
 
-                                    vmdkpath = keyaa;
+                                    vmdkpath = diskPath;
 
-                                    String key_modname = keyaa;
+                                    String key_modname = diskPath;
 
                                     key_modname = key_modname.Replace('[', '#');
                                     key_modname = key_modname.Replace(']', '#');
@@ -1623,11 +1623,11 @@ namespace VmwareBackup
                                     bool error_qdc = false;
                                     if (changearray.Length > 0)
                                     {
-                                        int chnageareap = System.Convert.ToInt32(changearray[1].ToString());
+                                        int deviceKey = System.Convert.ToInt32(changearray[1].ToString());
                                         try
                                         {
                                           
-                                            qdc = virtualMachine.QueryChangedDiskAreas(task, chnageareap, 0, changearray[0].ToString());
+                                            qdc = virtualMachine.QueryChangedDiskAreas(task, deviceKey, 0, changearray[0].ToString());
                                         }
                                         catch (Exception)
                                         {
@@ -1697,9 +1697,9 @@ namespace VmwareBackup
                                             objSW.Close();
                                         }
 
-                                        vmdkpath = keyaa;
+                                        vmdkpath = diskPath;
 
-                                        String filename = keyaa;
+                                        String filename = diskPath;
                                         //Get the file name
 
                                         int lst = filename.LastIndexOf('/');
@@ -1726,7 +1726,7 @@ namespace VmwareBackup
                                             if (vmcentername != null)
                                             {
                                                 extraoption = "";
-                                                extraoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + val1 + "\"";
+                                                extraoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + datastoreName + "\"";
 
 
 
@@ -1890,9 +1890,9 @@ namespace VmwareBackup
                                     else
                                     {
                                        
-                                        vmdkpath = keyaa;
+                                        vmdkpath = diskPath;
 
-                                        String filename = keyaa;
+                                        String filename = diskPath;
                                         //Get the file name
 
                                         int lst = filename.LastIndexOf('/');
@@ -1983,66 +1983,66 @@ namespace VmwareBackup
                                 
                                 }
 
-                                String hipvm = "";
+                                String backupvmlist = "";
                                 if (vcenterip != null)
                                 {
 
                                     sb = new StringBuilder(255);
                                      GetPrivateProfileString(vmcentername+"--"+vcenterip, "backupvm", "", sb, 255, backupfolder + "viminfo.ini");
-                                     hipvm = sb.ToString();
+                                     backupvmlist = sb.ToString();
 
                                 }
                                 else
                                 {
                                     sb = new StringBuilder(255);
                                     GetPrivateProfileString(ipaddress, "backupvm", "", sb, 255, backupfolder + "viminfo.ini");
-                                    hipvm = sb.ToString();
+                                    backupvmlist = sb.ToString();
 
                                 }
 
                                 if (gIPAddress.Length > 1)
                                 {
-                                Boolean status3 = false;
-                                if (hipvm.Length > 0)
+                                Boolean vmExist = false;
+                                if (backupvmlist.Length > 0)
                                 {
 
                                     try
                                     {
-                                        String[] gipsplit = System.Text.RegularExpressions.Regex.Split(hipvm, "#");
+                                        String[] gipsplit = System.Text.RegularExpressions.Regex.Split(backupvmlist, "#");
                                         foreach (String ch2 in gipsplit)
                                         {
                                             if ((ch2.Length > 0) && ch2.ToLower() == vmname.ToLower())
                                             {
-                                                status3 = true;
+                                                vmExist = true;
                                             }
                                         }
                                     }
                                     catch (Exception)
                                     { }
 
-                                    if (status3 == false)
+                                    if (vmExist == false)
                                     {
-                                        hipvm = hipvm + "#" + vmname;
+                                        backupvmlist = backupvmlist + "#" + vmname;
                                     }
                                 }
                                 else
                                 {
-                                    hipvm = vmname;
+                                    backupvmlist = vmname;
                                 }
                                 }
                                 else
                                 {
-                                    hipvm = vmname;;
+                                    backupvmlist = vmname;;
                                 }
 
                                 if (vcenterip != null)
                                 {
-                                WritePrivateProfileString(vmcentername+"--"+vcenterip, "backupvm", hipvm, backupfolder + "viminfo.ini");
+                                WritePrivateProfileString(vmcentername+"--"+vcenterip, "backupvm", backupvmlist, backupfolder + "viminfo.ini");
                                 WritePrivateProfileString(vmcentername+"--"+vcenterip+"#"+ vmname, "vmdk", vmlist, backupfolder + "viminfo.ini");
                                 }
                                 else
                                 {
-                                 WritePrivateProfileString(ipaddress, "backupvm", hipvm, backupfolder + "viminfo.ini");
+                                 WritePrivateProfileString(ipaddress, "backupvm", backupvmlist, backupfolder + "viminfo.ini");
                                  WritePrivateProfileString(ipaddress+"#"+ vmname, "vmdk", vmlist, backupfolder + "viminfo.ini");
 
                                 }
@@ -2051,7 +2051,7 @@ namespace VmwareBackup
 
                             try
                             {
-                                delete_snapshot(ipaddress,username,password,port,vmname,vmxpath,vmname3,ref error,vcenterip);
+                                delete_snapshot(ipaddress,username,password,port,vmname,vmxpath,snapshotname,ref error,vcenterip);
                             }
                             catch (Exception)
                             {
