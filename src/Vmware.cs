@@ -36,7 +36,7 @@ namespace VmwareBackup
             if (vmName != null)
                 filter.Add("name", vmName);
             else
-                filter = null; ;
+                filter = null;
 
             if (selectedDC != null)
                 moref = selectedDC.MoRef;
@@ -160,7 +160,7 @@ namespace VmwareBackup
                 if (vmName != null)
                     filter.Add("name", vmName);
                 else
-                    filter = null; ;
+                    filter = null;
 
                 if (selectedDC != null)
                     moref = selectedDC.MoRef;
@@ -253,7 +253,7 @@ namespace VmwareBackup
                 if (vmName != null)
                     filter.Add("name", vmName);
                 else
-                    filter = null; ;
+                    filter = null;
 
                 if (selectedDC != null)
                     moref = selectedDC.MoRef;
@@ -267,7 +267,7 @@ namespace VmwareBackup
 
                     Datacenter datacenter = (Datacenter)baseEntity;
 
-                    this.GetVirtualMachines_fromdatacenter(vimClient, ref virtualmachine, datacenter.Name, (Datacenter)datacenter);
+                    this.GetVirtualMachines_fromdatacenter(vimClient, ref virtualmachine, datacenter.Name, datacenter);
 
                 }
             }
@@ -596,7 +596,7 @@ namespace VmwareBackup
                     if (filtervmname != null)
                         filter.Add("name", filtervmname);
                     else
-                        filter = null; ;
+                        filter = null;
 
                     if (selectedDC != null)
                         moref = selectedDC.MoRef;
@@ -627,9 +627,7 @@ namespace VmwareBackup
                                 }
                                      VirtualMachineSnapshotTree[] displaytree = virtualMachine.Snapshot.RootSnapshotList;
 
-                                    String findsnap = snapshotname;
-
-                                    ManagedObjectReference mr = traverseSnapshotInTree(displaytree, findsnap);
+                                    ManagedObjectReference mr = traverseSnapshotInTree(displaytree, snapshotname);
 
                                     VirtualMachineSnapshot vms = (VirtualMachineSnapshot)vimClient1.GetView(mr, null);
                                     try 
@@ -838,7 +836,7 @@ namespace VmwareBackup
                     if (filtervmname != null)
                         filter.Add("name", filtervmname);
                     else
-                        filter = null; ;
+                        filter = null;
 
                     if (selectedDC != null)
                         moref = selectedDC.MoRef;
@@ -919,7 +917,7 @@ namespace VmwareBackup
                     if (filtervmname != null)
                         filter.Add("name", filtervmname);
                     else
-                        filter = null; ;
+                        filter = null;
 
                     if (selectedDC != null)
                         moref = selectedDC.MoRef;
@@ -1155,12 +1153,10 @@ namespace VmwareBackup
                   if (File.Exists(vixDiskLibPath))
                   {
                       FileVersionInfo myFileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(vixDiskLibPath);
-                      String productversion = myFileVersionInfo.FileVersion.ToString();
+                      String productversion = myFileVersionInfo.FileVersion;
                       if (productversion.Length >= 5)
                       {
-                          String verinfo = version1.Substring(0, 3);
-
-                          if (verinfo.Substring(0, 3) == "6.5")
+                          if (version1.Substring(0, 3) == "6.5")
                           {
                               if (productversion.Substring(0, 5) != "6.5.0")
                               {
@@ -1193,7 +1189,7 @@ namespace VmwareBackup
                 if (filtervmname != null)
                     filter.Add("name", filtervmname);
                 else
-                    filter = null; ;
+                    filter = null;
 
                 if (selectedDC != null)
                     moref = selectedDC.MoRef;
@@ -1256,13 +1252,11 @@ namespace VmwareBackup
                                 Directory.CreateDirectory(fname);
 
                             //Backupfile path
-                            #region Phase1
                             String backuppath = fname + foldername1;
                             ManagedObjectReference etityobj = baseEntity.MoRef;
                             string mref = etityobj.Value;
 
-                            string snapshotname = "ID_";
-                            snapshotname = snapshotname + DateTime.Now.Ticks;
+                            string snapshotname = "ID_" + DateTime.Now.Ticks;
                             ManagedObjectReference task = null;
 
 
@@ -1314,7 +1308,7 @@ namespace VmwareBackup
 
                                             if (disk != null)
                                             {
-                                                filename = ((VirtualDeviceFileBackingInfo)disk).FileName;
+                                                filename = disk.FileName;
 
                                                 Thread.Sleep(1);
                                             }
@@ -1447,8 +1441,7 @@ namespace VmwareBackup
                                     {
                                         if (vmcentername != null)
                                         {
-                                            string vmoption = "";
-                                            vmoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + datastoreName + "\"";
+                                            string vmoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + datastoreName + "\"";
                                             rargs = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"" + password + "\""+ vmoption + " -backup \"" + backuppath + "\" \"" + vmdkpath + "\"";
                                             writetrace("command line arguments " + vmoption);
                                         }
@@ -1462,11 +1455,9 @@ namespace VmwareBackup
                                     }
                                     else
                                     {
-                                        string codeBase1 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                                        codeBase1 += "\\bin 6.5\\config";
-                                        rargs = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"" + password + "\" -initex \"" + codeBase1 + "\"" + extraoption + " -backup \"" + backuppath + "\" \"" + vmdkpath + "\"";
+                                        rargs = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"" + password + "\" -initex \"" + codeBase + "\\bin 6.5\\config\"" + extraoption + " -backup \"" + backuppath + "\" \"" + vmdkpath + "\"";
 
-                                        cmdstring = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"*******\" -initex \"" + codeBase1 + "\"" + extraoption + " -backup \"" + backuppath + "\" \"" + vmdkpath + "\"";
+                                        cmdstring = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"*******\" -initex \"" + codeBase + "\\bin 6.5\\config\"" + extraoption + " -backup \"" + backuppath + "\" \"" + vmdkpath + "\"";
 
                                     }
 
@@ -1623,11 +1614,11 @@ namespace VmwareBackup
                                     bool error_qdc = false;
                                     if (changearray.Length > 0)
                                     {
-                                        int deviceKey = System.Convert.ToInt32(changearray[1].ToString());
+                                        int deviceKey = System.Convert.ToInt32(changearray[1]);
                                         try
                                         {
                                           
-                                            qdc = virtualMachine.QueryChangedDiskAreas(task, deviceKey, 0, changearray[0].ToString());
+                                            qdc = virtualMachine.QueryChangedDiskAreas(task, deviceKey, 0, changearray[0]);
                                         }
                                         catch (Exception)
                                         {
@@ -1643,9 +1634,7 @@ namespace VmwareBackup
                                         qdc = virtualMachine.QueryChangedDiskAreas(task, 2000, 0, sb1);
                                     }
 
-                                    String changefile = codeBase;
-
-                                    changefile = codeBase + "\\changefile.txt";
+                                    String changefile = codeBase + "\\changefile.txt";
 
 
 
@@ -1725,7 +1714,6 @@ namespace VmwareBackup
                                             writetrace("Incremental changes for VMware 5.5/6.0");
                                             if (vmcentername != null)
                                             {
-                                                extraoption = "";
                                                 extraoption = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + datastoreName + "\"";
 
 
@@ -2032,7 +2020,7 @@ namespace VmwareBackup
                                 }
                                 else
                                 {
-                                    backupvmlist = vmname;;
+                                    backupvmlist = vmname;
                                 }
 
                                 if (vcenterip != null)
@@ -2047,7 +2035,6 @@ namespace VmwareBackup
 
                                 }
                             }
-                            #endregion
 
                             try
                             {
