@@ -240,7 +240,7 @@ namespace VmwareBackup
         }
         #endregion
 
-        #region Query-VirtualMachines
+        #region get_datastores
         protected void GetDatastores(VimClient vimClient, ref List<string> virtualmachine,ref string error ,Datacenter selectedDC = null, string vmName = null)
         {
             try
@@ -548,7 +548,7 @@ namespace VmwareBackup
         }
         #endregion
 
-        #region call_esx_backup
+        #region traverse_snapshot
         private ManagedObjectReference traverseSnapshotInTree(VirtualMachineSnapshotTree[] snapTree, string snapshotName)
         {
             ManagedObjectReference snapshotMor = null;
@@ -662,7 +662,6 @@ namespace VmwareBackup
         }
         #endregion
 
-        #region check_cancel
         #region checkcancel
         public bool checkforcancel(string filename,bool termcomp)
         {
@@ -729,8 +728,6 @@ namespace VmwareBackup
 
             }
         }
-        #endregion
-
         #endregion
 
         #region config
@@ -2073,7 +2070,7 @@ namespace VmwareBackup
         #endregion
 
 
-        #region connect_vcenter
+        #region get_vmwaremachines
         public void GetVMwaremachines(string ipaddress, string username, string password, string port, ref List<string> virtualmachine,
             ref string error, ref string version)
         {
@@ -2171,7 +2168,7 @@ namespace VmwareBackup
 
         #endregion
 
-        #region VMDK_changedfile_pattern
+        #region get_vmdatastore
         public void GetVMdatastore(string ipaddress, string username, string password, string port, ref List<string> virtualmachine, ref string error, ref string version)
         {
             try
